@@ -46,8 +46,9 @@ public class BackendJobTests
 
         Assert.Equal(Path.Combine(GamesRoot, manifest.Version, "Windows", "PELDEREN01.exe"), executable);
         Assert.True(File.Exists(executable));
-        Assert.Equal(executable, LauncherSettingsStore.Load().GameExecutablePath);
-        Assert.Equal(manifest.Version, LauncherSettingsStore.Load().InstalledGameVersion);
+        var saved = LauncherSettingsStore.Load();
+        Assert.Equal(executable, saved.GameExecutablePath);
+        Assert.Equal(manifest.Version, saved.InstalledGameVersion);
         Assert.False(installer.NeedsInstall(settings, manifest));
         Assert.False(Directory.Exists(olderVersion));
         Assert.Equal(new[] { "download", "verify", "extract", "done" }, progress.Select(p => p.Phase).Distinct());
