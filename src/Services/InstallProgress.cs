@@ -1,8 +1,3 @@
-using System.IO.Compression;
-using System.Net.Http;
-using System.Security.Cryptography;
-using GalnoRo.Launcher.Models;
-
 namespace GalnoRo.Launcher.Services;
 
 /// <summary>
