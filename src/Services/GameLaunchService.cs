@@ -18,7 +18,7 @@ public sealed class GameLaunchService
             throw new InvalidOperationException("Kein gueltiges Join-Token vorhanden.");
         }
 
-        if (!IsSafeArgumentValue(joinToken.Token) || !IsSafeArgumentValue(joinToken.Host?.ToString()))
+        if (!IsSafeArgumentValue(joinToken.Token) || !IsSafeArgumentValue(joinToken.Host))
         {
             throw new InvalidOperationException("Kein gueltiges Join-Token vorhanden.");
         }
