@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using GalnoRo.Launcher.Models;
@@ -121,6 +122,10 @@ public sealed class DiscordAuthService
 
             return DiscordLoginResult.Success(LoggedInUsername ?? "Unbekannt");
         }
+        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+        {
+            return DiscordLoginResult.Failure("Die Auth/API ist momentan nicht erreichbar.");
+        }
         catch (HttpRequestException)
         {
             return DiscordLoginResult.Failure("Die Auth/API ist momentan nicht erreichbar.");
@@ -162,6 +167,10 @@ public sealed class DiscordAuthService
             // as null.
             return JoinTokenResult.Success(token!, host!, port);
         }
+        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+        {
+            return JoinTokenResult.Failure("Die Auth/API ist momentan nicht erreichbar.");
+        }
         catch (HttpRequestException)
         {
             return JoinTokenResult.Failure("Die Auth/API ist momentan nicht erreichbar.");
@@ -174,8 +183,8 @@ public sealed class DiscordAuthService
 
     /// <summary>
     /// Opens the Discord authorize page in the default browser and waits on a local listener at the
-    /// redirect URI for the code, throwing InvalidOperationException on an error reply or an empty
-    /// code.
+    /// redirect URI for the code, throwing InvalidOperationException on an error reply, a wrong state
+    /// or an empty code.
     /// </summary>
     private async Task<string> CaptureAuthorizationCodeAsync(CancellationToken cancellationToken)
     {
@@ -188,12 +197,16 @@ public sealed class DiscordAuthService
         listener.Prefixes.Add(listenerPrefix);
         listener.Start();
 
+        // The state sent with the authorize request must come back with the code, so a code that this
+        // login did not ask for is refused.
+        var state = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
         var authorizeUrl =
             "https://discord.com/oauth2/authorize" +
             $"?client_id={Uri.EscapeDataString(_config.DiscordClientId)}" +
             $"&redirect_uri={Uri.EscapeDataString(redirectUri)}" +
             "&response_type=code" +
-            "&scope=identify";
+            "&scope=identify" +
+            $"&state={state}";
 
         Process.Start(new ProcessStartInfo(authorizeUrl) { UseShellExecute = true });
 
@@ -206,7 +219,7 @@ public sealed class DiscordAuthService
         var context = await listener.GetContextAsync();
         var query = context.Request.QueryString;
         var code = query["code"];
-        var error = query["error"];
+        var error = query["error"] ?? (query["state"] == state ? null : "Ungültige Anmeldeantwort.");
 
         var responseBody = error is null
             ? "<html><body style='font-family:sans-serif;background:#041426;color:#fff;text-align:center;padding-top:80px'><h2>Anmeldung erfolgreich - du kannst dieses Fenster schliessen.</h2></body></html>"

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using GalnoRo.Launcher.Models;
 using GalnoRo.Launcher.Services;
 using Xunit;
@@ -84,6 +86,21 @@ public class BackendJobTests
         Assert.Equal(
             $"-LauncherMode=Online -JoinToken={joinToken.Token} -ServerHost=localhost -ServerPort=7777",
             TestFiles.LaunchArguments(new GameLaunchService().LaunchOnline(settings, joinToken), executable));
+    }
+
+    [Fact]
+    public async Task DiscordLogin_WhenTheAuthApiDoesNotAnswerInTimeReportsItUnreachable()
+    {
+        var silentApi = new TcpListener(IPAddress.Loopback, 0);
+        silentApi.Start();
+        var port = ((IPEndPoint)silentApi.LocalEndpoint).Port;
+        var auth = new DiscordAuthService(AppConfigLoader.Load() with { ServerApiBaseUrl = $"http://localhost:{port}" });
+
+        var login = await auth.LoginAsync();
+
+        silentApi.Stop();
+        Assert.False(login.Ok);
+        Assert.Equal("Die Auth/API ist momentan nicht erreichbar.", login.Message);
     }
 
     [Fact]
